@@ -1,0 +1,5 @@
+using System;
+
+namespace Bellenor.Umbraco.SEO.Controllers;
+
+public record BackfillFailure(DateTime FailedAt, string Error);

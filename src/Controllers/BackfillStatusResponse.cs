@@ -1,0 +1,11 @@
+using System;
+
+namespace Bellenor.Umbraco.SEO.Controllers;
+
+public record BackfillStatusResponse(
+    bool IsRunning,
+    DateTime? StartedAt,
+    BackfillRecord? LastRun,
+    int StalePageCount,
+    bool LastRunCorrupted,
+    BackfillFailure? LastFailure);

@@ -1,0 +1,15 @@
+namespace Bellenor.Umbraco.SEO.Services;
+
+public enum SchemaControlType
+{
+    Text,
+    Number,
+    Integer,
+    Boolean,
+    Date,
+    DateTime,
+    Url,
+    Enum,
+    NestedStructuredValue,
+    Unsupported,
+}
