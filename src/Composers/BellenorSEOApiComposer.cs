@@ -1,10 +1,9 @@
-using Asp.Versioning;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.OpenApi;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 using Microsoft.OpenApi;
 using System.Net.Http;
 using Umbraco.Cms.Api.Common.OpenApi;
@@ -19,7 +18,6 @@ using Bellenor.Umbraco.SEO.Notifications;
 using Bellenor.Umbraco.SEO.Routing;
 using Bellenor.Umbraco.SEO.Services;
 using Umbraco.Cms.Core.Routing;
-using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace Bellenor.Umbraco.SEO.Composers;
 
@@ -43,14 +41,15 @@ public class BellenorSEOApiComposer : IComposer
         // Migration runner runs BEFORE the setup handler
         builder.AddNotificationAsyncHandler<UmbracoApplicationStartedNotification, RunMigrationsHandler>();
 
-        // Backfill for existing installs, runs after migrations.
-        builder.AddNotificationAsyncHandler<UmbracoApplicationStartedNotification, PublicSeoCacheBackfillHandler>();
-
         // Setup on startup.
         builder.AddNotificationAsyncHandler<UmbracoApplicationStartedNotification, BellenorSEOSetupHandler>();
 
         // Section grant on startup.
         builder.AddNotificationAsyncHandler<UmbracoApplicationStartedNotification, BellenorSEOSectionGrantHandler>();
+
+        // Backfill for existing installs, runs after migrations; last, so its background writes
+        // don't overlap the writes of the start-up handlers above.
+        builder.AddNotificationAsyncHandler<UmbracoApplicationStartedNotification, PublicSeoCacheBackfillHandler>();
 
         // Content type saving hook
         builder.Services.AddScoped<BellenorSEOSetupHandler>();
@@ -71,8 +70,8 @@ public class BellenorSEOApiComposer : IComposer
         builder.AddNotificationHandler<ContentDeletedNotification, BellenorSEOSitemapHandler>();
 
         // Public Access hooks.
-        builder.AddNotificationHandler<Umbraco.Cms.Core.Notifications.PublicAccessEntrySavedNotification, BellenorSEOPublicAccessHandler>();
-        builder.AddNotificationHandler<Umbraco.Cms.Core.Notifications.PublicAccessEntryDeletedNotification, BellenorSEOPublicAccessHandler>();
+        builder.AddNotificationHandler<PublicAccessEntrySavedNotification, BellenorSEOPublicAccessHandler>();
+        builder.AddNotificationHandler<PublicAccessEntryDeletedNotification, BellenorSEOPublicAccessHandler>();
 
         builder.Services.AddScoped<BellenorSEOLinkService>();
         builder.Services.AddScoped<SeoPageCacheService>();
@@ -94,7 +93,6 @@ public class BellenorSEOApiComposer : IComposer
 
         builder.Services.AddSingleton<BackfillJobStatus>();
         builder.Services.AddSingleton<ISeoRegenerationScheduler, SeoRegenerationScheduler>();
-        builder.Services.AddSingleton<IOperationIdHandler, CustomOperationHandler>();
 
         // Schema.org vocabulary.
         builder.Services.AddSingleton<ISchemaOrgVocabularyService, SchemaOrgVocabularyService>();
@@ -111,29 +109,26 @@ public class BellenorSEOApiComposer : IComposer
             client.DefaultRequestHeaders.UserAgent.ParseAdd("Bellenor.Umbraco.SEO/1.0 (+https://seo-addon.example)");
         });
 
-        builder.Services.Configure<SwaggerGenOptions>(opt =>
+        builder.AddBackOfficeOpenApiDocument("visarcseo", doc => doc
+            .WithTitle("Bellenor SEOBackoffice API")
+            .WithBackOfficeAuthentication()
+            .ConfigureOpenApiOptions(opt => opt.AddOperationTransformer<CustomOperationHandler>()));
+    }
+
+    public class CustomOperationHandler : IOpenApiOperationTransformer
+    {
+        public Task TransformAsync(OpenApiOperation operation, OpenApiOperationTransformerContext context, CancellationToken cancellationToken)
         {
-            opt.SwaggerDoc(
-                "visarcseo",
-                new OpenApiInfo { Title = "Bellenor SEOBackoffice API", Version = "1.0" }
-            );
+            if (context.Description.ActionDescriptor is ControllerActionDescriptor controllerActionDescriptor
+                && CanHandle(context.Description, controllerActionDescriptor))
+            {
+                operation.OperationId = Handle(context.Description);
+            }
 
-            opt.OperationFilter<BellenorSEOOperationSecurityFilter>();
-        });
-    }
+            return Task.CompletedTask;
+        }
 
-    public class BellenorSEOOperationSecurityFilter
-        : BackOfficeSecurityRequirementsOperationFilterBase
-    {
-        protected override string ApiName => "visarcseo";
-    }
-
-    public class CustomOperationHandler : OperationIdHandler
-    {
-        public CustomOperationHandler(IOptions<ApiVersioningOptions> apiVersioningOptions)
-            : base(apiVersioningOptions) { }
-
-        protected override bool CanHandle(
+        private static bool CanHandle(
             ApiDescription apiDescription,
             ControllerActionDescriptor controllerActionDescriptor
         ) =>
@@ -143,7 +138,7 @@ public class BellenorSEOApiComposer : IComposer
                     StringComparison.InvariantCultureIgnoreCase
                 ) is true;
 
-        public override string Handle(ApiDescription apiDescription) =>
+        private static string Handle(ApiDescription apiDescription) =>
             apiDescription.ActionDescriptor.RouteValues["action"] ?? "";
     }
 }

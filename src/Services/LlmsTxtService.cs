@@ -132,7 +132,7 @@ public class LlmsTxtService
         var generatedAt = DateTime.UtcNow;
 
         _keyValueService.SetValue(TextKey, text);
-        _keyValueService.SetValue(MetaKey, JsonBlobCache.Serialize(new LlmsTxtMeta(generatedAt, pageCount)));
+        _keyValueService.SetValue(MetaKey, JsonBlobCache.Serialize(new LlmsTxtMeta(generatedAt, pageCount), 1));
 
         return new LlmsTxtResult(text, generatedAt, pageCount);
     }
@@ -220,7 +220,7 @@ public class LlmsTxtService
 
         // A single site or no configured schema name uses the root-name header.
         // An unnamed site root (null) degrades to the empty-name header.
-        var headerName = settings.SiteType == SiteType.SingleSite || string.IsNullOrWhiteSpace(settings.SchemaEntityName)
+        var headerName = settings.SiteType == SiteSchemaType.None || string.IsNullOrWhiteSpace(settings.SchemaEntityName)
             ? rootName ?? string.Empty
             : settings.SchemaEntityName;
 
@@ -260,7 +260,7 @@ public class LlmsTxtService
 
         foreach (var type in Enum.GetValues<PageSchemaType>())
         {
-            if (type == PageSchemaType.Default)
+            if (type == PageSchemaType.None)
             {
                 continue;
             }

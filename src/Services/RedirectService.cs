@@ -316,9 +316,9 @@ public class RedirectService : IRedirectService
 
         IEnumerable<IDomain> domains = siteId is not null && Guid.TryParse(siteId, out Guid siteKey)
             ? _idKeyMap.GetIdForKey(siteKey, UmbracoObjectTypes.Document) is { Success: true } attempt
-                ? _domainService.GetAssignedDomains(attempt.Result, includeWildcards: false)
+                ? _domainService.GetAssignedDomainsAsync(siteKey, includeWildcards: false).GetAwaiter().GetResult()
                 : Array.Empty<IDomain>()
-            : _domainService.GetAll(includeWildcards: false);
+            : _domainService.GetAllAsync(includeWildcards: false).GetAwaiter().GetResult();
 
         HashSet<string> hosts = domains.Select(d => Uri.TryCreate(d.DomainName, UriKind.Absolute, out Uri? u) ? u.Host : d.DomainName)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -115,6 +115,24 @@ namespace Bellenor.Umbraco.SEO.Services
             return closure.Contains(ancestorId, StringComparer.Ordinal);
         }
 
+        /// <inheritdoc/>
+        /// <remarks>
+        /// Same rule as <see cref="GetApplicablePropertiesAsync"/>: the property's domainIncludes must
+        /// meet the type's self + ancestor closure. Synchronous, so a cold cache answers false.
+        /// </remarks>
+        public bool IsPropertyApplicableToType(string propertyId, string typeId)
+        {
+            IReadOnlyList<SchemaOrgType>? types = _cachedTypes;
+            SchemaOrgProperty? property = _cachedProperties?.FirstOrDefault(p => p.Id == propertyId);
+            if (types == null || property == null || string.IsNullOrWhiteSpace(typeId))
+            {
+                return false;
+            }
+
+            string[] closure = _ancestorClosureCache.GetOrAdd(typeId, id => BuildAncestorClosure(id, types));
+            return property.DomainIncludes.Any(closure.Contains);
+        }
+
         private SchemaControlResolution ResolveControlType(SchemaOrgProperty property)
         {
             return SchemaOrgControlTypeResolver.Resolve(

@@ -114,7 +114,7 @@ public class SchemaOutputService : ISchemaOutputService {
     // ── Public builder methods ──
 
     public string? BuildPageGraphJson(GlobalSeoSettings settings, PageSchemaData? pageData = null) {
-        if (settings.SiteType == SiteSchemaType.Off) return null;
+        if (settings.SiteType == SiteSchemaType.None) return null;
         if (string.IsNullOrWhiteSpace(settings.SchemaEntityName)) return null;
 
         var siteEntity = BuildSiteEntity(settings, _schemaVocabService);

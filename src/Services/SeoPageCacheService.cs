@@ -194,7 +194,7 @@ public class SeoPageCacheService
         return (contentCount, cacheRows);
     }
 
-    private static bool IsTableReady(Umbraco.Cms.Infrastructure.Persistence.IUmbracoDatabase db) =>
+    private static bool IsTableReady(IUmbracoDatabase db) =>
         _tableReady
         || (_tableReady = db.SqlContext.SqlSyntax.GetTablesInSchema(db).Any(t => t.InvariantEquals("bellenorSeoPageCache")));
 
@@ -228,7 +228,7 @@ public class SeoPageCacheService
         }
 
         List<(string Culture, string Url, string? CanonicalUrl, bool Published)> entries = new();
-        foreach (Umbraco.Cms.Core.Models.ContentCultureInfos culture in content.CultureInfos)
+        foreach (ContentCultureInfos culture in content.CultureInfos)
         {
             bool isPublishedCulture = content.IsCulturePublished(culture.Culture);
 

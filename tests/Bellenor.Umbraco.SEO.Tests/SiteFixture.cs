@@ -1,0 +1,129 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Models;
+using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Strings;
+using Bellenor.Umbraco.SEO.Models;
+using Bellenor.Umbraco.SEO.Services;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Bellenor.Umbraco.SEO.Tests;
+
+/// <summary>
+/// The example site, booted in-process on a fresh temporary SQLite database.
+/// </summary>
+public class SiteFixture : WebApplicationFactory<Program>
+{
+    private readonly string _databasePath = Path.Combine(Path.GetTempPath(), $"bellenor-seo-{Guid.NewGuid():N}.sqlite.db");
+
+    public SiteFixture()
+    {
+        // Each site fetches the schema.org vocabulary through the stand-in rather than a cache left by another.
+        string vocabularyCache = Path.Combine(ExampleRoot, "App_Data", "Bellenor.Umbraco.SEO");
+        if (Directory.Exists(vocabularyCache))
+        {
+            Directory.Delete(vocabularyCache, true);
+        }
+
+        _ = Services;
+    }
+
+    public static string ExampleRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example"));
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Development");
+        builder.UseSetting("ConnectionStrings:umbracoDbDSN", $"Data Source={_databasePath};Cache=Shared;Foreign Keys=True;Pooling=True");
+        builder.UseSetting("Umbraco:CMS:WebRouting:UmbracoApplicationUrl", "http://localhost/");
+    }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>Runs <paramref name="action"/> with a scoped service, as a request would get it.</summary>
+    public TResult Scoped<T, TResult>(Func<T, TResult> action) where T : notnull
+    {
+        using IServiceScope scope = Services.CreateScope();
+        return action(scope.ServiceProvider.GetRequiredService<T>());
+    }
+
+    public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    public void SaveSettings(SeoSettings settings) => SeoSettingsReader.SaveSettings(Get<IKeyValueService>(), settings);
+
+    /// <summary>
+    /// Creates a document type allowed at root, with the given extra properties on Umbraco's built-in data types.
+    /// It is saved like any new document type, so it gets the SEO composition.
+    /// </summary>
+    public IContentType CreateDocumentType(string alias, bool variant = false, params (string Alias, Guid DataTypeKey)[] properties)
+    {
+        var dataTypeService = Get<IDataTypeService>();
+        var contentType = new ContentType(Get<IShortStringHelper>(), -1)
+        {
+            Alias = alias,
+            Name = alias,
+            AllowedAsRoot = true,
+            Variations = variant ? ContentVariation.Culture : ContentVariation.Nothing,
+        };
+        foreach (var (propertyAlias, dataTypeKey) in properties)
+        {
+            var dataType = dataTypeService.GetAsync(dataTypeKey).GetAwaiter().GetResult()!;
+            contentType.AddPropertyType(
+                new PropertyType(Get<IShortStringHelper>(), dataType, propertyAlias) { Name = propertyAlias, Variations = contentType.Variations },
+                "content", "Content");
+        }
+
+        var result = Get<IContentTypeService>().CreateAsync(contentType, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
+        Assert.True(result.Success, result.Result.ToString());
+        contentType.AllowedContentTypes = [new ContentTypeSort(contentType.Key, 0, alias)];
+        Get<IContentTypeService>().UpdateAsync(contentType, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
+        return Get<IContentTypeService>().Get(alias)!;
+    }
+
+    /// <summary>Creates, saves and (unless told not to) publishes a page.</summary>
+    public IContent CreatePage(string name, string documentTypeAlias, IDictionary<string, object?>? values = null, int parentId = -1, bool publish = true)
+    {
+        var contentService = Get<IContentService>();
+        var content = contentService.Create(name, parentId, documentTypeAlias);
+        foreach (var (alias, value) in values ?? new Dictionary<string, object?>())
+        {
+            content.SetValue(alias, value);
+        }
+
+        contentService.Save(content);
+        if (publish)
+        {
+            Assert.True(contentService.Publish(content, ["*"]).Success);
+        }
+
+        return contentService.GetById(content.Key)!;
+    }
+
+    /// <summary>Polls until <paramref name="condition"/> holds, for at most <paramref name="seconds"/>.</summary>
+    public static async Task WaitUntil(Func<Task<bool>> condition, int seconds = 30)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "Condition not met in time.");
+            await Task.Delay(250);
+        }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        foreach (string file in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(_databasePath) + "*"))
+        {
+            System.IO.File.Delete(file);
+        }
+    }
+}
+
+[CollectionDefinition(nameof(SiteCollection))]
+public class SiteCollection : ICollectionFixture<SiteFixture>
+{
+}
