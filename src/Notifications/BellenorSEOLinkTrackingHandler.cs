@@ -15,17 +15,20 @@ public class BellenorSEOLinkTrackingHandler
     private const string RelationTypeAlias = "bellenorSeoInternalLink";
 
     private readonly IRelationService _relationService;
+    private readonly IContentService _contentService;
     private readonly BellenorSEOLinkService _linkService;
     private readonly SeoPageCacheService _cacheService;
     private readonly IRuntimeState _runtimeState;
 
     public BellenorSEOLinkTrackingHandler(
         IRelationService relationService,
+        IContentService contentService,
         BellenorSEOLinkService linkService,
         SeoPageCacheService cacheService,
         IRuntimeState runtimeState)
     {
         _relationService = relationService;
+        _contentService = contentService;
         _linkService = linkService;
         _cacheService = cacheService;
         _runtimeState = runtimeState;
@@ -84,6 +87,11 @@ public class BellenorSEOLinkTrackingHandler
             // Recalculate inbound counts of all previously linked targets
             foreach (var relation in outbound)
                 _cacheService.RecalculateInboundCount(relation.ChildId);
+
+            // Umbraco deletes the relations of deleted content before this notification, so the
+            // targets are also found from the deleted page's own links.
+            foreach (var target in _contentService.GetByIds(BellenorSEOLinkService.ExtractLinkedKeys(content)))
+                _cacheService.RecalculateInboundCount(target.Id);
         }
     }
 

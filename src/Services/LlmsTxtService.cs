@@ -116,7 +116,11 @@ public class LlmsTxtService
                     {
                         try
                         {
-                            return contentCache.GetById(key)?.Name;
+                            // A multilingual root is named in the default language.
+                            var root = contentCache.GetById(key);
+                            return root is not null && root.Cultures.TryGetValue(defaultCulture, out var cultureInfo)
+                                ? cultureInfo.Name
+                                : root?.Name;
                         }
                         catch
                         {

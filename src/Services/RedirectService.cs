@@ -304,7 +304,7 @@ public class RedirectService : IRedirectService
     }
 
     private static bool IsExternal(string? url, HashSet<string> siteHosts)
-        => Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && !siteHosts.Contains(uri.Host);
+        => Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri? uri) && uri.IsAbsoluteUri && !siteHosts.Contains(uri.Host);
 
     private HashSet<string> SiteHosts(string? siteId)
     {

@@ -44,8 +44,9 @@ public class StartupTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task Robots_txt_allows_all_and_names_the_sitemap_on_a_fresh_site()
+    public async Task Robots_txt_allows_all_and_names_the_sitemap_by_default()
     {
+        site.SaveSettings(new Models.SeoSettings());
         string body = await site.Client().GetStringAsync("/robots.txt");
 
         Assert.Equal("User-agent: *\nAllow: /\n\nSitemap: http://localhost/sitemap.xml\n", body.Replace("\r\n", "\n"));

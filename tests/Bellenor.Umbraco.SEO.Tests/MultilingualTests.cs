@@ -1,0 +1,115 @@
+using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Models;
+using Umbraco.Cms.Core.Models.ContentEditing;
+using Umbraco.Cms.Core.Services;
+using Bellenor.Umbraco.SEO.Models;
+using Bellenor.Umbraco.SEO.Services;
+
+namespace Bellenor.Umbraco.SEO.Tests;
+
+/// <summary>
+/// A second site in English (default) and Danish, with a domain per language on its root.
+/// </summary>
+[Collection(nameof(SiteCollection))]
+public class MultilingualTests(SiteFixture site)
+{
+    private IContent Root()
+    {
+        var contentService = site.Get<IContentService>();
+        if (contentService.GetRootContent().FirstOrDefault(c => c.ContentType.Alias == "multiPage") is { } root)
+        {
+            return root;
+        }
+
+        site.Get<ILanguageService>().CreateAsync(new Language("da-DK", "Danish"), Constants.Security.SuperUserKey).GetAwaiter().GetResult();
+        site.CreateDocumentType("multiPage", true, ("image", Constants.DataTypes.Guids.MediaPicker3SingleImageGuid));
+        root = contentService.Create("Root", -1, "multiPage");
+        root.SetCultureName("Root", "en-US");
+        root.SetCultureName("Rod", "da-DK");
+        contentService.Save(root);
+        site.Get<IDomainService>().UpdateDomainsAsync(root.Key, new DomainsUpdateModel
+        {
+            Domains = [new DomainModel { DomainName = "multi.example/en", IsoCode = "en-US" }, new DomainModel { DomainName = "multi.example/da", IsoCode = "da-DK" }],
+        }).GetAwaiter().GetResult();
+        contentService.Publish(root, ["*"]);
+        return root;
+    }
+
+    private IContent Page(string english, string danish, Action<IContent>? configure = null, params string[] publish)
+    {
+        var contentService = site.Get<IContentService>();
+        var page = contentService.Create(english, Root().Id, "multiPage");
+        page.SetCultureName(english, "en-US");
+        page.SetCultureName(danish, "da-DK");
+        configure?.Invoke(page);
+        contentService.Save(page);
+        contentService.Publish(page, publish);
+        return page;
+    }
+
+    [Fact]
+    public async Task Sitemap_gives_each_culture_its_alternates_and_x_default_and_the_picked_image()
+    {
+        var image = site.CreateImage("Car", "A red car");
+        Page("Cars", "Biler", page =>
+        {
+            page.SetValue("image", SiteFixture.PickerValue(image), "en-US");
+            page.SetValue("image", SiteFixture.PickerValue(image), "da-DK");
+        }, "*");
+
+        var client = site.Client();
+        await SiteFixture.WaitUntil(async () => (await client.GetStringAsync("/sitemap.xml")).Contains("/da/biler/"));
+        string xml = (await client.GetStringAsync("/sitemap.xml")).Replace("\r\n", "\n");
+
+        const string alternates =
+            "    <xhtml:link rel=\"alternate\" hreflang=\"en-US\" href=\"http://multi.example/en/cars/\"/>\n" +
+            "    <xhtml:link rel=\"alternate\" hreflang=\"da-DK\" href=\"http://multi.example/da/biler/\"/>\n" +
+            "    <xhtml:link rel=\"alternate\" hreflang=\"x-default\" href=\"http://multi.example/en/cars/\"/>\n";
+        Assert.Contains("<loc>http://multi.example/en/cars/</loc>", xml);
+        Assert.Contains("<loc>http://multi.example/da/biler/</loc>", xml);
+        Assert.Equal(2, xml.Split(alternates).Length - 1);
+        Assert.Contains("<image:loc>http://localhost/media/car.jpg</image:loc>\n      <image:title>Car</image:title>\n      <image:caption>A red car</image:caption>", xml);
+    }
+
+    [Fact]
+    public void Publishing_some_languages_warns_of_the_others_and_the_page_cache_keeps_a_row_per_language()
+    {
+        site.SaveSettings(new SeoSettings { MetaTitleLevel = "none", MetaDescriptionLevel = "none", MetaHeadingLevel = "none" });
+        var contentService = site.Get<IContentService>();
+        var page = contentService.Create("Half", Root().Id, "multiPage");
+        page.SetCultureName("Half", "en-US");
+        page.SetCultureName("Halv", "da-DK");
+        contentService.Save(page);
+
+        var result = contentService.Publish(page, ["en-US"]);
+
+        Assert.True(result.Success);
+        Assert.Contains(result.EventMessages!.GetAll(), m => m.Category == "Hreflang Warning" && m.Message.Contains("'Half' has language variants that have not been published yet (da-DK)"));
+        var rows = site.Scoped<SeoPageCacheService, IReadOnlyList<Infrastructure.SeoPageCacheDto>>(s => s.GetAll())
+            .Where(r => r.ContentKey == page.Key.ToString()).OrderBy(r => r.Culture).ToList();
+        Assert.Equal([("da-DK", false, false, ""), ("en-US", true, true, "http://multi.example/en/half/")], rows.Select(r => (r.Culture, r.IsXDefault, r.IsPublished, r.Url)));
+    }
+
+    [Fact]
+    public async Task Llms_txt_is_headed_by_the_first_root_named_in_the_default_language()
+    {
+        var contentService = site.Get<IContentService>();
+        var root = Root();
+        var roots = contentService.GetRootContent().ToList();
+        site.SaveSettings(new SeoSettings { LlmsTxtEnabled = true });
+        try
+        {
+            contentService.Sort(roots.OrderBy(r => r.Key == root.Key ? 0 : 1));
+            site.Scoped<PublicSeoCacheRebuilder, object?>(s => s.Rebuild());
+
+            string llms = await site.Client().GetStringAsync("/llms.txt");
+
+            Assert.StartsWith("# Root\n", llms.Replace("\r\n", "\n"));
+        }
+        finally
+        {
+            contentService.Sort(roots);
+            site.Scoped<PublicSeoCacheRebuilder, object?>(s => s.Rebuild());
+        }
+    }
+}
