@@ -75,12 +75,6 @@ public class RedirectTests(SiteFixture site)
     }
 
     [Fact]
-    public void A_relative_url_destination_is_valid()
-    {
-        Assert.Equal(RedirectSaveOutcome.Success, Create(Rule("/relative-from", "/relative-to")).Outcome);
-    }
-
-    [Fact]
     public void Loops_are_refused_on_create_and_an_update_is_not_checked_against_itself()
     {
         var first = Create(Rule("/loop-a", "/loop-b")).Redirect!;

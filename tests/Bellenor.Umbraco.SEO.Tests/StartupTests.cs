@@ -28,19 +28,19 @@ namespace Bellenor.Umbraco.SEO.Tests;
 [Collection(nameof(SiteCollection))]
 public class StartupTests(SiteFixture site)
 {
-    [Theory]
-    [InlineData(typeof(SeoPageCacheDto))]
-    [InlineData(typeof(RedirectDto))]
-    [InlineData(typeof(PublicSeoPageCacheDto))]
-    public void Migrations_create_each_table_with_every_column(Type dto)
+    [Fact]
+    public void Migrations_create_the_tables_with_every_column()
     {
-        string table = dto.GetCustomAttribute<TableNameAttribute>()!.Value;
-        var expected = dto.GetProperties().Select(p => p.GetCustomAttribute<ColumnAttribute>()?.Name).OfType<string>();
-
         using var scope = site.Get<IScopeProvider>().CreateScope();
-        var columns = scope.Database.Fetch<string>($"SELECT name FROM pragma_table_info('{table}')");
+        foreach (Type dto in new[] { typeof(SeoPageCacheDto), typeof(RedirectDto), typeof(PublicSeoPageCacheDto) })
+        {
+            string table = dto.GetCustomAttribute<TableNameAttribute>()!.Value;
+            var expected = dto.GetProperties().Select(p => p.GetCustomAttribute<ColumnAttribute>()?.Name).OfType<string>();
 
-        Assert.Empty(expected.Except(columns));
+            var columns = scope.Database.Fetch<string>($"SELECT name FROM pragma_table_info('{table}')");
+
+            Assert.Empty(expected.Except(columns));
+        }
     }
 
     [Fact]
@@ -116,11 +116,11 @@ public class StartupTests(SiteFixture site)
     }
 
     [Fact]
-    public void New_document_type_gets_the_composition_but_a_new_element_type_does_not()
+    public async Task New_document_type_gets_the_composition_but_a_new_element_type_does_not()
     {
         var page = site.CreateDocumentType("startupPage");
         var element = new ContentType(site.Get<IShortStringHelper>(), -1) { Alias = "startupElement", Name = "Startup Element", IsElement = true };
-        site.Get<IContentTypeService>().CreateAsync(element, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
+        await site.Get<IContentTypeService>().CreateAsync(element, Constants.Security.SuperUserKey);
 
         Assert.Contains(page.ContentTypeComposition, c => c.Alias == "seoAndMetadata");
         Assert.Contains(page.CompositionPropertyTypes, p => p.Alias == "metaPageTitle");
