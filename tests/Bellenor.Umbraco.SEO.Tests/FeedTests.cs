@@ -23,8 +23,8 @@ public class FeedTests(SiteFixture site)
 
     private IContent Home => site.Home;
 
-    private IContent Page(string name, IDictionary<string, object?>? values = null, bool publish = true)
-        => site.CreatePage(name, site.PageType.Alias, values, Home.Id, publish);
+    private IContent Page(string name, IDictionary<string, object?>? values = null)
+        => site.CreatePage(name, site.PageType.Alias, values, Home.Id);
 
     private void Settings(SeoSettings settings)
     {

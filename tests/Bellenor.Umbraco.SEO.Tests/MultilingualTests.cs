@@ -35,7 +35,7 @@ public class MultilingualTests(SiteFixture site)
         return root;
     }
 
-    private IContent Page(string english, string danish, Action<IContent>? configure = null, params string[] publish)
+    private (IContent Page, PublishResult Result) Page(string english, string danish, string[] publish, Action<IContent>? configure = null)
     {
         var contentService = site.Get<IContentService>();
         var page = contentService.Create(english, Root().Id, "multiPage");
@@ -43,19 +43,18 @@ public class MultilingualTests(SiteFixture site)
         page.SetCultureName(danish, "da-DK");
         configure?.Invoke(page);
         contentService.Save(page);
-        contentService.Publish(page, publish);
-        return page;
+        return (page, contentService.Publish(page, publish));
     }
 
     [Fact]
     public async Task Sitemap_gives_each_culture_its_alternates_and_x_default_and_the_picked_image()
     {
         var image = site.CreateImage("Car", "A red car");
-        Page("Cars", "Biler", page =>
+        Page("Cars", "Biler", ["*"], page =>
         {
             page.SetValue("image", SiteFixture.PickerValue(image), "en-US");
             page.SetValue("image", SiteFixture.PickerValue(image), "da-DK");
-        }, "*");
+        });
 
         var client = site.Client();
         await SiteFixture.WaitUntil(async () => (await client.GetStringAsync("/sitemap.xml")).Contains("/da/biler/"));
@@ -75,13 +74,7 @@ public class MultilingualTests(SiteFixture site)
     public void Publishing_some_languages_warns_of_the_others_and_the_page_cache_keeps_a_row_per_language()
     {
         site.SaveSettings(new SeoSettings { MetaTitleLevel = "none", MetaDescriptionLevel = "none", MetaHeadingLevel = "none" });
-        var contentService = site.Get<IContentService>();
-        var page = contentService.Create("Half", Root().Id, "multiPage");
-        page.SetCultureName("Half", "en-US");
-        page.SetCultureName("Halv", "da-DK");
-        contentService.Save(page);
-
-        var result = contentService.Publish(page, ["en-US"]);
+        var (page, result) = Page("Half", "Halv", ["en-US"]);
 
         Assert.True(result.Success);
         Assert.Contains(result.EventMessages!.GetAll(), m => m.Category == "Hreflang Warning" && m.Message.Contains("'Half' has language variants that have not been published yet (da-DK)"));

@@ -23,7 +23,7 @@ public class SiteFixture : WebApplicationFactory<Program>
 
     public SiteFixture()
     {
-        // Each site fetches the schema.org vocabulary through the stand-in rather than a cache left by another.
+        // The site fetches the schema.org vocabulary through the stand-in, not from a cache an earlier run left.
         string vocabularyCache = Path.Combine(ExampleRoot, "App_Data", "Bellenor.Umbraco.SEO");
         if (Directory.Exists(vocabularyCache))
         {
@@ -43,7 +43,7 @@ public class SiteFixture : WebApplicationFactory<Program>
     /// </summary>
     public IContent Home { get; }
 
-    public static string ExampleRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example"));
+    private static string ExampleRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example"));
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -89,8 +89,6 @@ public class SiteFixture : WebApplicationFactory<Program>
 
         var result = Get<IContentTypeService>().CreateAsync(contentType, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
         Assert.True(result.Success, result.Result.ToString());
-        contentType.AllowedContentTypes = [new ContentTypeSort(contentType.Key, 0, alias)];
-        Get<IContentTypeService>().UpdateAsync(contentType, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
         return Get<IContentTypeService>().Get(alias)!;
     }
 
