@@ -204,14 +204,8 @@ public class BellenorSEOSetupHandler : INotificationAsyncHandler<UmbracoApplicat
         if (await _dataTypeService.GetAsync(key) is not null)
             return;
 
-        if (!_propertyEditors.TryGet(editorAlias, out var editor))
-        {
-            _logger.LogWarning("Bellenor SEO: property editor '{EditorAlias}' not found — data type '{Name}' not created.", editorAlias, name);
-            return;
-        }
-
         var isTextBox = editorAlias == Constants.PropertyEditors.Aliases.TextBox;
-        var dataType = new DataType(editor, _configurationEditorJsonSerializer)
+        var dataType = new DataType(_propertyEditors[editorAlias], _configurationEditorJsonSerializer)
         {
             Key = key,
             Name = name,
@@ -268,8 +262,6 @@ public class BellenorSEOSetupHandler : INotificationAsyncHandler<UmbracoApplicat
     private async Task EnsureAltTextAsync()
     {
         var textstring = await _dataTypeService.GetAsync(Constants.DataTypes.Guids.TextstringGuid);
-        if (textstring is null)
-            return;
 
         foreach (var alias in ImageMediaTypeAliases)
         {
@@ -277,9 +269,8 @@ public class BellenorSEOSetupHandler : INotificationAsyncHandler<UmbracoApplicat
             if (mediaType is null || mediaType.PropertyTypeExists("alt"))
                 continue;
 
-            var group = mediaType.PropertyGroups.FirstOrDefault();
-            mediaType.AddPropertyType(new PropertyType(_shortStringHelper, textstring, "alt") { Name = "Alt Text" },
-                group?.Alias ?? "altText", group?.Name ?? "Alt Text");
+            mediaType.AddPropertyType(new PropertyType(_shortStringHelper, textstring!, "alt") { Name = "Alt Text" },
+                mediaType.PropertyGroups.First().Alias);
 
             await _mediaTypeService.UpdateAsync(mediaType, Constants.Security.SuperUserKey);
             _logger.LogInformation("Bellenor SEO: added alt text to media type '{Alias}'.", alias);
