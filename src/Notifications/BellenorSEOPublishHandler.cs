@@ -3,6 +3,7 @@ using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.Notifications;
 using Umbraco.Cms.Core.Services;
+using Umbraco.Extensions;
 using Bellenor.Umbraco.SEO.Services;
 
 namespace Bellenor.Umbraco.SEO.Notifications;
@@ -54,8 +55,13 @@ public class BellenorSEOPublishHandler
 
             foreach (var (alias, label, getLevel) in SeoFields)
             {
+                // A field that varies by culture is checked in each culture being published.
+                string?[] cultures = content.Properties.TryGetValue(alias, out var property) && property.PropertyType.VariesByCulture()
+                    ? content.AvailableCultures.Where(c => notification.IsPublishingCulture(content, c)).ToArray()
+                    : [null];
+
                 if (!content.HasProperty(alias)
-                    || string.IsNullOrWhiteSpace(content.GetValue<string>(alias)))
+                    || cultures.Any(culture => string.IsNullOrWhiteSpace(content.GetValue<string>(alias, culture))))
                 {
                     var level = getLevel(settings);
                     if (level == "none") continue;

@@ -178,7 +178,7 @@ public class LlmsTxtService
         MarkdownContentService markdownContentService,
         string culture)
     {
-        var metaDescription = content.Value<string>("metaPageDescription");
+        var metaDescription = content.Value<string>("metaPageDescription", culture);
         if (!string.IsNullOrWhiteSpace(metaDescription))
         {
             var trimmedDescription = metaDescription.Trim();

@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
+using Umbraco.Cms.Core.Extensions;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Models.PublishedContent;
 using Umbraco.Cms.Core.Serialization;
@@ -213,7 +215,7 @@ public class MarkdownContentService
         sb.AppendLine("---");
         sb.AppendLine($"title: {EscapeYaml(frontMatter.Title)}");
         sb.AppendLine($"url: {frontMatter.Url}");
-        sb.AppendLine($"lastModified: {frontMatter.LastModified:yyyy-MM-ddTHH:mm:ssZ}");
+        sb.AppendLine($"lastModified: {frontMatter.LastModified.EnsureUtc().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}");
         if (!string.IsNullOrEmpty(frontMatter.SchemaPageType))
         {
             sb.AppendLine($"schemaPageType: {frontMatter.SchemaPageType}");
@@ -225,9 +227,9 @@ public class MarkdownContentService
 
     private static string EscapeYaml(string value)
     {
-        if (value.Contains(':') || value.Contains('"'))
+        if (value.Contains(':') || value.Contains('"') || value.Contains('#'))
         {
-            return $"\"{value.Replace("\"", "\\\"")}\"";
+            return $"\"{value.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
         }
 
         return value;

@@ -190,10 +190,10 @@ public class PublicSeoCacheService
         var imagesJson = images.Count > 0 ? JsonSerializer.Serialize(images) : null;
         var videosJson = videos.Count > 0 ? JsonSerializer.Serialize(videos) : null;
 
-        var noIndex = content.Value<bool>("noIndex");
+        var noIndex = content.Value<bool>("noIndex", defaultCulture);
         var isProtected = _publicAccessService.IsProtected(content.Path).Success;
         var sectionKeyRaw = LlmsTxtService.ResolveSectionKeyRaw(content);
-        var canonicalOverride = content.Value<string?>("canonicalUrl");
+        var canonicalOverride = content.Value<string?>("canonicalUrl", defaultCulture);
 
         var result = new List<PublicSeoPageCacheDto>();
 
@@ -227,6 +227,9 @@ public class PublicSeoCacheService
                 {
                     continue;
                 }
+
+                noIndex = content.Value<bool>("noIndex", culture);
+                canonicalOverride = content.Value<string?>("canonicalUrl", culture);
 
                 var summary = computeLlmsSummary
                     ? LlmsTxtService.ResolveSummary(content, _contentTypeService, _markdownContentService, culture)

@@ -253,7 +253,7 @@ public class RedirectService : IRedirectService
         bool destinationExternal = IsExternal(destinationUrl, hostsForSite);
         hops.Add(new RedirectChainHop(originalUrl, destinationUrl, destinationExternal));
 
-        if (destinationExternal)
+        if (destinationExternal || destinationUrl is null)
         {
             return new ChainWalkResult(hops, IsLoop: false, TruncatedAtMaxDepth: false);
         }

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Bellenor.Umbraco.SEO.Services;
 
 /// <summary>
@@ -74,8 +76,8 @@ public static class SchemaOrgControlTypeResolver
     /// </remarks>
     public static object CoerceForOutput(SchemaControlType controlType, string value) => controlType switch
     {
-        SchemaControlType.Number => double.TryParse(value, out var d) ? d : value,
-        SchemaControlType.Integer => long.TryParse(value, out var l) ? l : value,
+        SchemaControlType.Number => double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d) ? d : value,
+        SchemaControlType.Integer => long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l) ? l : value,
         SchemaControlType.Boolean => bool.TryParse(value, out var b) ? b : value,
         SchemaControlType.Enum => $"https://schema.org/{value}",
         _ => value,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -41,8 +42,8 @@ public class SchemaOutputService : ISchemaOutputService {
                     pageData = sc with {
                         PageUrl = _urlProvider.GetUrl(page, UrlMode.Absolute, null, null),
                         PageName = page.Name ?? string.Empty,
-                        ContentCreationDate = page.CreateDate.ToString("yyyy-MM-dd"),
-                        ContentLastModified = page.UpdateDate.ToString("yyyy-MM-dd")
+                        ContentCreationDate = page.CreateDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                        ContentLastModified = page.UpdateDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                     };
                     pageData = ApplyFieldMappings(pageData, m => _mappingResolver.ResolveFromPublished(page, m));
                     pageData = ApplyFaqItemMappings(pageData, m => _mappingResolver.ResolveFromPublished(page, m));

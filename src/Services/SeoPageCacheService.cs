@@ -209,9 +209,10 @@ public class SeoPageCacheService
             IPublishedContent? published = contextRef.UmbracoContext.Content?.GetById(content.Id);
             return BuildCultureEntries(content, published);
         }
-        catch
+        catch (Exception ex)
         {
-            return new List<(string, string, string?, bool)> { ("", string.Empty, null, false) };
+            _logger.LogWarning(ex, "Bellenor SEO: could not resolve the URLs of content {ContentKey}; caching it without them.", content.Key);
+            return BuildCultureEntries(content, null);
         }
     }
 
@@ -230,6 +231,8 @@ public class SeoPageCacheService
         List<(string Culture, string Url, string? CanonicalUrl, bool Published)> entries = new();
         foreach (ContentCultureInfos culture in content.CultureInfos)
         {
+            canonicalUrl = GetCultureValue<string>(content, "canonicalUrl", culture.Culture);
+            hasCanonicalOverride = !string.IsNullOrWhiteSpace(canonicalUrl);
             bool isPublishedCulture = content.IsCulturePublished(culture.Culture);
 
             string relativeUrl = isPublishedCulture ? published?.Url(culture.Culture) ?? string.Empty : string.Empty;
@@ -256,14 +259,14 @@ public class SeoPageCacheService
             Name = content.Name ?? string.Empty,
             ContentType = content.ContentType.Alias,
             IsPublished = isPublished ?? content.Published,
-            MetaTitleStatus = GetMetaStatus(content, "metaPageTitle"),
-            MetaDescriptionStatus = GetMetaStatus(content, "metaPageDescription"),
-            MetaHeadingStatus = GetMetaStatus(content, "metaPageHeading"),
-            MetaTitle = Truncate(content, "metaPageTitle", content.HasProperty("metaPageTitle") ? content.GetValue<string>("metaPageTitle") : null, 1000),
-            MetaDescription = Truncate(content, "metaPageDescription", content.HasProperty("metaPageDescription") ? content.GetValue<string>("metaPageDescription") : null, 2000),
-            MetaHeading = Truncate(content, "metaPageHeading", content.HasProperty("metaPageHeading") ? content.GetValue<string>("metaPageHeading") : null, 1000),
-            NoIndex = content.GetValue<bool>("noIndex"),
-            NoFollow = content.GetValue<bool>("noFollow"),
+            MetaTitleStatus = GetMetaStatus(content, "metaPageTitle", culture),
+            MetaDescriptionStatus = GetMetaStatus(content, "metaPageDescription", culture),
+            MetaHeadingStatus = GetMetaStatus(content, "metaPageHeading", culture),
+            MetaTitle = Truncate(content, "metaPageTitle", content.HasProperty("metaPageTitle") ? GetCultureValue<string>(content, "metaPageTitle", culture) : null, 1000),
+            MetaDescription = Truncate(content, "metaPageDescription", content.HasProperty("metaPageDescription") ? GetCultureValue<string>(content, "metaPageDescription", culture) : null, 2000),
+            MetaHeading = Truncate(content, "metaPageHeading", content.HasProperty("metaPageHeading") ? GetCultureValue<string>(content, "metaPageHeading", culture) : null, 1000),
+            NoIndex = GetCultureValue<bool>(content, "noIndex", culture),
+            NoFollow = GetCultureValue<bool>(content, "noFollow", culture),
             InboundLinkCount = 0,
             LastModified = content.UpdateDate,
             LastPublished = content.PublishDate,
@@ -276,14 +279,20 @@ public class SeoPageCacheService
         };
     }
 
-    private static string? GetMetaStatus(IContent content, string alias)
+    private static string? GetMetaStatus(IContent content, string alias, string culture)
     {
         if (!content.HasProperty(alias))
             return "missing";
 
-        string? value = content.GetValue<string>(alias);
+        string? value = GetCultureValue<string>(content, alias, culture);
         return string.IsNullOrWhiteSpace(value) ? "empty" : null;
     }
+
+    /// <summary>
+    /// A property's value in <paramref name="culture"/> when the property varies by culture, else its invariant value.
+    /// </summary>
+    private static T? GetCultureValue<T>(IContent content, string alias, string culture)
+        => content.GetValue<T>(alias, content.Properties.TryGetValue(alias, out IProperty? property) && property.PropertyType.VariesByCulture() ? culture : null);
 
     /// <summary>
     /// Caps a value to the cache column's width, logging a warning naming the content item and alias when it has to cut.

@@ -20,6 +20,7 @@ public class SeoRegenerationScheduler : ISeoRegenerationScheduler, IDisposable
     private Timer? _timer;
     private bool _running;
     private bool _dirtyDuringRun;
+    private bool _disposed;
 
     public SeoRegenerationScheduler(
         IServiceScopeFactory scopeFactory,
@@ -35,6 +36,8 @@ public class SeoRegenerationScheduler : ISeoRegenerationScheduler, IDisposable
     {
         lock (_gate)
         {
+            if (_disposed) return;
+
             // A regeneration is already in flight — flag it so RunRegeneration() loops once
             // more rather than dropping this change.
             if (_running)
@@ -100,6 +103,11 @@ public class SeoRegenerationScheduler : ISeoRegenerationScheduler, IDisposable
 
     public void Dispose()
     {
-        _timer?.Dispose();
+        lock (_gate)
+        {
+            _disposed = true;
+            _timer?.Dispose();
+            _timer = null;
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security;
 using System.Text;
 using System.Text.Json;
@@ -123,7 +124,7 @@ public class SitemapService
         {
             sb.AppendLine("  <sitemap>");
             sb.AppendLine($"    <loc>{SecurityElement.Escape($"{baseUrl.TrimEnd('/')}/sitemap-{i}.xml")}</loc>");
-            sb.AppendLine($"    <lastmod>{meta.GeneratedAt:yyyy-MM-dd}</lastmod>");
+            sb.AppendLine($"    <lastmod>{meta.GeneratedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}</lastmod>");
             sb.AppendLine("  </sitemap>");
         }
 
@@ -316,7 +317,7 @@ public class SitemapService
         var xml = new StringBuilder();
         xml.AppendLine("  <url>");
         xml.AppendLine($"    <loc>{SecurityElement.Escape(entry.Url)}</loc>");
-        xml.AppendLine($"    <lastmod>{entry.LastMod:yyyy-MM-dd}</lastmod>");
+        xml.AppendLine($"    <lastmod>{entry.LastMod.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}</lastmod>");
 
         foreach (var link in entry.Hreflang)
             xml.AppendLine($"    <xhtml:link rel=\"alternate\" hreflang=\"{SecurityElement.Escape(link.Locale)}\" href=\"{SecurityElement.Escape(link.Url)}\"/>");

@@ -2,6 +2,7 @@ using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Models.ContentEditing;
 using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Strings;
 using Bellenor.Umbraco.SEO.Models;
 using Bellenor.Umbraco.SEO.Services;
 
@@ -13,6 +14,8 @@ namespace Bellenor.Umbraco.SEO.Tests;
 [Collection(nameof(SiteCollection))]
 public class MultilingualTests(SiteFixture site)
 {
+    private static readonly string[] MetaAliases = ["metaPageTitle", "metaPageDescription", "metaPageHeading"];
+
     private IContent Root()
     {
         var contentService = site.Get<IContentService>();
@@ -35,10 +38,32 @@ public class MultilingualTests(SiteFixture site)
         return root;
     }
 
-    private (IContent Page, PublishResult Result) Page(string english, string danish, string[] publish, Action<IContent>? configure = null)
+    /// <summary>
+    /// A variant page type whose meta fields and noindex vary by language: its own fields, in place of the SEO composition.
+    /// </summary>
+    private string VariantMetaType()
+    {
+        var contentTypeService = site.Get<IContentTypeService>();
+        if (contentTypeService.Get("variantMetaPage") is null)
+        {
+            var type = site.CreateDocumentType("variantMetaPage", true);
+            type.RemoveContentType("seoAndMetadata");
+            foreach (var alias in MetaAliases.Append("noIndex"))
+            {
+                var dataType = site.Get<IDataTypeService>().GetAsync(alias == "noIndex" ? Constants.DataTypes.Guids.CheckboxGuid : Constants.DataTypes.Guids.TextstringGuid).GetAwaiter().GetResult()!;
+                type.AddPropertyType(new PropertyType(site.Get<IShortStringHelper>(), dataType, alias) { Name = alias, Variations = ContentVariation.Culture }, "content", "Content");
+            }
+
+            contentTypeService.UpdateAsync(type, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
+        }
+
+        return "variantMetaPage";
+    }
+
+    private (IContent Page, PublishResult Result) Page(string english, string danish, string[] publish, Action<IContent>? configure = null, string documentType = "multiPage")
     {
         var contentService = site.Get<IContentService>();
-        var page = contentService.Create(english, Root().Id, "multiPage");
+        var page = contentService.Create(english, Root().Id, documentType);
         page.SetCultureName(english, "en-US");
         page.SetCultureName(danish, "da-DK");
         configure?.Invoke(page);
@@ -55,9 +80,10 @@ public class MultilingualTests(SiteFixture site)
             page.SetValue("image", SiteFixture.PickerValue(image), "en-US");
             page.SetValue("image", SiteFixture.PickerValue(image), "da-DK");
         });
+        Page("Trucks", "Lastbiler", ["*"], page => page.SetValue("noIndex", true, "da-DK"), VariantMetaType());
 
         var client = site.Client();
-        await SiteFixture.WaitUntil(async () => (await client.GetStringAsync("/sitemap.xml")).Contains("/da/biler/"));
+        await SiteFixture.WaitUntil(async () => (await client.GetStringAsync("/sitemap.xml")) is var map && map.Contains("/da/biler/") && map.Contains("/en/trucks/"));
         string xml = (await client.GetStringAsync("/sitemap.xml")).Replace("\r\n", "\n");
 
         const string alternates =
@@ -66,6 +92,7 @@ public class MultilingualTests(SiteFixture site)
             "    <xhtml:link rel=\"alternate\" hreflang=\"x-default\" href=\"http://multi.example/en/cars/\"/>\n";
         Assert.Contains("<loc>http://multi.example/en/cars/</loc>", xml);
         Assert.Contains("<loc>http://multi.example/da/biler/</loc>", xml);
+        Assert.DoesNotContain("<loc>http://multi.example/da/lastbiler/</loc>", xml);
         Assert.Equal(2, xml.Split(alternates).Length - 1);
         Assert.Contains("<image:loc>http://localhost/media/car.jpg</image:loc>\n      <image:title>Car</image:title>\n      <image:caption>A red car</image:caption>", xml);
     }
@@ -74,13 +101,45 @@ public class MultilingualTests(SiteFixture site)
     public void Publishing_some_languages_warns_of_the_others_and_the_page_cache_keeps_a_row_per_language()
     {
         site.SaveSettings(new SeoSettings { MetaTitleLevel = "none", MetaDescriptionLevel = "none", MetaHeadingLevel = "none" });
-        var (page, result) = Page("Half", "Halv", ["en-US"]);
+        var (page, result) = Page("Half", "Halv", ["en-US"], page =>
+        {
+            page.SetValue("metaPageTitle", "Half title", "en-US");
+            page.SetValue("noIndex", true, "da-DK");
+        }, VariantMetaType());
 
         Assert.True(result.Success);
         Assert.Contains(result.EventMessages!.GetAll(), m => m.Category == "Hreflang Warning" && m.Message.Contains("'Half' has language variants that have not been published yet (da-DK)"));
         var rows = site.Scoped<SeoPageCacheService, IReadOnlyList<Infrastructure.SeoPageCacheDto>>(s => s.GetAll())
             .Where(r => r.ContentKey == page.Key.ToString()).OrderBy(r => r.Culture).ToList();
         Assert.Equal([("da-DK", false, false, ""), ("en-US", true, true, "http://multi.example/en/half/")], rows.Select(r => (r.Culture, r.IsXDefault, r.IsPublished, r.Url)));
+        Assert.Equal([(null, "empty", true), ("Half title", null, false)], rows.Select(r => (r.MetaTitle, r.MetaTitleStatus, r.NoIndex)));
+    }
+
+    [Fact]
+    public void Meta_fields_that_vary_by_language_are_enforced_in_the_languages_being_published()
+    {
+        Root();
+        site.SaveSettings(new SeoSettings { MetaTitleLevel = "enforce", MetaDescriptionLevel = "enforce", MetaHeadingLevel = "enforce", ImageAltLevel = "none" });
+        try
+        {
+            var (page, english) = Page("Variant Meta", "Variant Meta DA", ["en-US"], page =>
+            {
+                foreach (var alias in MetaAliases)
+                {
+                    page.SetValue(alias, "Filled", "en-US");
+                }
+            }, VariantMetaType());
+
+            var danish = site.Get<IContentService>().Publish(page, ["da-DK"]);
+
+            Assert.True(english.Success);
+            Assert.False(danish.Success);
+            Assert.Contains(danish.EventMessages!.GetAll(), m => m.Message.Contains("Publish blocked for 'Variant Meta': the following required fields are empty — Meta Page Title, Meta Page Description, Meta Page Heading."));
+        }
+        finally
+        {
+            site.SaveSettings(new SeoSettings());
+        }
     }
 
     [Fact]

@@ -146,6 +146,8 @@ public class RedirectTests(SiteFixture site)
         Assert.False(preview.TruncatedAtMaxDepth);
 
         Assert.True(site.Scoped<IRedirectService, RedirectChainPreview>(s => s.PreviewChain("/chain-c", "/chain-b", siteId, null)).IsLoop);
+        Assert.Equal([("/chain-a", null, false)], site.Scoped<IRedirectService, RedirectChainPreview>(s => s.PreviewChain("/chain-a", null!, siteId, null))
+            .Hops.Select(h => (h.FromUrl, h.ToUrl, h.IsExternal)));
 
         for (int i = 0; i < 26; i++)
         {

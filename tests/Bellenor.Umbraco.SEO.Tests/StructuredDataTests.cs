@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
@@ -143,6 +144,7 @@ public class StructuredDataTests(SiteFixture site)
     {
         var vocabulary = site.Get<ISchemaOrgVocabularyService>();
         await SiteFixture.WaitUntil(() => Task.FromResult(vocabulary.IsPropertyApplicableToType("latitude", "LocalBusiness")));
+        CultureInfo.CurrentCulture = new CultureInfo("da-DK");
 
         var entity = Entity(Graph(Dealer, new PageSchemaData
         {
