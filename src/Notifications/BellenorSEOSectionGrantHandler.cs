@@ -6,6 +6,7 @@ using Umbraco.Cms.Core.Notifications;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Services.OperationStatus;
 using Umbraco.Cms.Core.Strings;
+using Bellenor.Umbraco.SEO.Authorization;
 
 namespace Bellenor.Umbraco.SEO.Notifications;
 
@@ -116,7 +117,7 @@ public class BellenorSEOSectionGrantHandler : INotificationAsyncHandler<UmbracoA
             Name = ManagerGroupName,
             Icon = ManagerGroupIcon,
             Description = ManagerGroupDescription,
-            Permissions = new HashSet<string> { "Bellenor.SEO.Manage" },
+            Permissions = new HashSet<string> { BellenorSeoManageAction.ActionLetter },
         };
         group.AddAllowedSection(SectionAlias);
 

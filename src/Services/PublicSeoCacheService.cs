@@ -310,7 +310,7 @@ public class PublicSeoCacheService
             }
 
             var line = $"- [{row.Name}]({LlmsTxtService.BuildMarkdownUrl(row.Url)}): {row.LlmsSummary}";
-            if (line.Length <= 4000)
+            if (line.Length <= PublicSeoPageCacheDto.RenderedFieldMaxLength)
             {
                 row.LlmsMarkdownLine = line;
             }
@@ -319,7 +319,7 @@ public class PublicSeoCacheService
 
     private static void SetRenderedXmlIfFits(PublicSeoPageCacheDto row, string xml)
     {
-        if (xml.Length <= 4000)
+        if (xml.Length <= PublicSeoPageCacheDto.RenderedFieldMaxLength)
         {
             row.RenderedXml = xml;
         }
