@@ -34,8 +34,8 @@ public class BellenorSEOContentTypeHandler : INotificationHandler<ContentTypeSav
         if (newContentTypes.Count == 0)
             return;
 
-        var commonSeoSettings = _contentTypeService.Get("seoAndMetadata");
-        if (commonSeoSettings is null)
+        var composition = _contentTypeService.Get("seoAndMetadata");
+        if (composition is null)
         {
             _logger.LogWarning(
                 "Bellenor SEO: '{Alias}' element type not found — composition will not be added to new content types.", "seoAndMetadata");
@@ -47,7 +47,7 @@ public class BellenorSEOContentTypeHandler : INotificationHandler<ContentTypeSav
             var alreadyHasComposition = contentType.ContentTypeComposition
                 .Any(c => c.Alias == "seoAndMetadata");
 
-            if (!alreadyHasComposition && contentType.AddContentType(commonSeoSettings))
+            if (!alreadyHasComposition && contentType.AddContentType(composition))
             {
                 _logger.LogInformation("Bellenor SEO: added composition to new content type '{Alias}'.", contentType.Alias);
             }
