@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Models.PublishedContent;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Web;
@@ -70,7 +71,7 @@ public class MarkdownPageController : Controller
         if (key == null)
         {
             // ".md" alone or "index.md" means the home/root page.
-            if (strippedPath.Length == 0 || strippedPath.Equals("index", System.StringComparison.OrdinalIgnoreCase))
+            if (strippedPath.Length == 0 || strippedPath.Equals("index", StringComparison.OrdinalIgnoreCase))
             {
                 key = await ResolveKeyByRouteAsync("/");
                 if (key != null)
@@ -140,8 +141,8 @@ public class MarkdownPageController : Controller
             return key;
         }
 
-        IEnumerable<global::Umbraco.Cms.Core.Models.ILanguage> languages = await _languageService.GetAllAsync();
-        foreach (global::Umbraco.Cms.Core.Models.ILanguage language in languages)
+        IEnumerable<ILanguage> languages = await _languageService.GetAllAsync();
+        foreach (ILanguage language in languages)
         {
             key = _documentUrlService.GetDocumentKeyByRoute(route, language.IsoCode, null, false);
             if (key != null)
@@ -161,7 +162,7 @@ public class MarkdownPageController : Controller
     /// </summary>
     private string? ResolveRequestCulture(IPublishedContent content, string route)
     {
-        System.Collections.Generic.IReadOnlyDictionary<string, global::Umbraco.Cms.Core.Models.PublishedContent.PublishedCultureInfo>? cultures = content.Cultures;
+        IReadOnlyDictionary<string, PublishedCultureInfo>? cultures = content.Cultures;
         if (cultures == null || cultures.Count == 0)
         {
             return null;
@@ -181,7 +182,7 @@ public class MarkdownPageController : Controller
                 continue;
             }
 
-            if (string.Equals(url.TrimEnd('/'), expected, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(url.TrimEnd('/'), expected, StringComparison.OrdinalIgnoreCase))
             {
                 return culture;
             }

@@ -185,7 +185,7 @@ public class PublicSeoCacheService
     {
         // Media resolution and the image/video payloads are culture-independent for the feeds this
         // table holds, so they are resolved once and stored on every row.
-        (System.Collections.Generic.List<SitemapService.SitemapImageItem> images, System.Collections.Generic.List<SitemapService.SitemapVideoItem> videos) =
+        var (images, videos) =
             SitemapService.GetMediaForContent(content, umbracoContext);
         var imagesJson = images.Count > 0 ? JsonSerializer.Serialize(images) : null;
         var videosJson = videos.Count > 0 ? JsonSerializer.Serialize(videos) : null;

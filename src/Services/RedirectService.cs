@@ -315,7 +315,7 @@ public class RedirectService : IRedirectService
         }
 
         IEnumerable<IDomain> domains = siteId is not null && Guid.TryParse(siteId, out Guid siteKey)
-            ? _idKeyMap.GetIdForKey(siteKey, UmbracoObjectTypes.Document) is { Success: true } attempt
+            ? _idKeyMap.GetIdForKey(siteKey, UmbracoObjectTypes.Document) is { Success: true }
                 ? _domainService.GetAssignedDomainsAsync(siteKey, includeWildcards: false).GetAwaiter().GetResult()
                 : Array.Empty<IDomain>()
             : _domainService.GetAllAsync(includeWildcards: false).GetAwaiter().GetResult();

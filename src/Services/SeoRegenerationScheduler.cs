@@ -14,7 +14,7 @@ public class SeoRegenerationScheduler : ISeoRegenerationScheduler, IDisposable
 
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IRuntimeState _runtimeState;
-    private readonly Microsoft.Extensions.Logging.ILogger<SeoRegenerationScheduler> _logger;
+    private readonly ILogger<SeoRegenerationScheduler> _logger;
     private readonly object _gate = new();
 
     private Timer? _timer;
@@ -25,7 +25,7 @@ public class SeoRegenerationScheduler : ISeoRegenerationScheduler, IDisposable
     public SeoRegenerationScheduler(
         IServiceScopeFactory scopeFactory,
         IRuntimeState runtimeState,
-        Microsoft.Extensions.Logging.ILogger<SeoRegenerationScheduler> logger)
+        ILogger<SeoRegenerationScheduler> logger)
     {
         _scopeFactory = scopeFactory;
         _runtimeState = runtimeState;

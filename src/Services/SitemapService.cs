@@ -40,13 +40,13 @@ public class SitemapService
     private readonly IKeyValueService _keyValueService;
     private readonly PublicSeoCacheService _publicCacheService;
     private readonly ILanguageService _languageService;
-    private readonly Microsoft.Extensions.Logging.ILogger<SitemapService> _logger;
+    private readonly ILogger<SitemapService> _logger;
 
     public SitemapService(
         IKeyValueService keyValueService,
         PublicSeoCacheService publicCacheService,
         ILanguageService languageService,
-        Microsoft.Extensions.Logging.ILogger<SitemapService> logger)
+        ILogger<SitemapService> logger)
     {
         _keyValueService = keyValueService;
         _publicCacheService = publicCacheService;
@@ -365,8 +365,7 @@ public class SitemapService
 
         foreach (var e in group)
         {
-            var frag = e.XmlFragment;
-            sb.Append(frag);
+            sb.Append(e.XmlFragment);
         }
 
         sb.AppendLine("</urlset>");
@@ -395,8 +394,8 @@ public class SitemapService
     /// Each GUID that resolves to a media node with a usable absolute URL contributes at most one entry.
     /// </remarks>
     internal static (List<SitemapImageItem> Images, List<SitemapVideoItem> Videos) GetMediaForContent(
-        global::Umbraco.Cms.Core.Models.PublishedContent.IPublishedContent content,
-        global::Umbraco.Cms.Core.Web.IUmbracoContext context)
+        IPublishedContent content,
+        IUmbracoContext context)
     {
         var images = new List<SitemapImageItem>();
         var videos = new List<SitemapVideoItem>();
